@@ -61,6 +61,7 @@ namespace TorbeLor
                         }
                         catch (ObjectDisposedException) { break; }
                         catch (OperationCanceledException) { break; }
+                        catch (SocketException ex) when (ex.SocketErrorCode == SocketError.OperationAborted) { break; }
                         catch (Exception ex)
                         {
                             _logger.LogError(ex, "Error accepting TCP client");
