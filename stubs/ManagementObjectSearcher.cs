@@ -30,8 +30,8 @@ namespace System.Management
             var rows = className switch
             {
                 "Win32_Processor" => Processor(),
-                "Win32_PerfFormattedData_PerfOS_System" => OperatingSystemQueue(),
-                "Win32_OperatingSystem" => OperatingSystemMemory(),
+                "Win32_PerfFormattedData_PerfOS_System" => ProcessorQueue(),
+                "Win32_OperatingSystem" => Memory(),
                 "Win32_LogicalDisk" => LogicalDisks(),
                 "Win32_PerfFormattedData_PerfDisk_PhysicalDisk" => PhysicalDisks(),
                 "Win32_PerfFormattedData_Tcpip_NetworkInterface" => NetworkInterfaces(),
@@ -80,7 +80,7 @@ namespace System.Management
             };
         }
 
-        private static List<Dictionary<string, object>> OperatingSystemQueue()
+        private static List<Dictionary<string, object>> ProcessorQueue()
         {
             var stat = Fields(File.ReadLines("/proc/stat"), ' ');
             return new List<Dictionary<string, object>>
@@ -89,7 +89,7 @@ namespace System.Management
             };
         }
 
-        private static List<Dictionary<string, object>> OperatingSystemMemory()
+        private static List<Dictionary<string, object>> Memory()
         {
             var kb = Fields(File.ReadLines("/proc/meminfo"), ':')
                 .ToDictionary(field => field.Key, field => long.Parse(field.Value.Split(' ')[0]));
