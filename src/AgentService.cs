@@ -62,6 +62,7 @@ namespace TorbeLor
                         catch (ObjectDisposedException) { break; }
                         catch (OperationCanceledException) { break; }
                         catch (SocketException ex) when (ex.SocketErrorCode == SocketError.OperationAborted) { break; }
+                        catch (InvalidOperationException) { break; }
                         catch (Exception ex)
                         {
                             _logger.LogError(ex, "Error accepting TCP client");
@@ -120,7 +121,9 @@ namespace TorbeLor
                     client.SendTimeout = 5000;
 
                     var stream = client.GetStream();
-                    var request = await ReadPacketAsync(stream, ct);
+                    using var readTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                    readTimeout.CancelAfter(client.ReceiveTimeout);
+                    var request = await ReadPacketAsync(stream, readTimeout.Token);
                     if (request == null) return;
 
                     if (!string.IsNullOrEmpty(_config.AuthToken) && request.AuthToken != _config.AuthToken)

@@ -58,9 +58,13 @@ namespace TorbeLor
 
                         var archivedName = Path.Combine(_logDir, $"agent-{dateStr}.log");
                         var archivedNameWithTime = archivedName + "." + now.ToString("HHmmss");
-                        File.Move(archivedName, archivedNameWithTime);
+                        try
+                        {
+                            File.Move(archivedName, archivedNameWithTime);
+                        }
+                        catch { }
 
-                        _writer = new StreamWriter(archivedName, append: false, encoding: Encoding.UTF8)
+                        _writer = new StreamWriter(archivedName, append: true, encoding: Encoding.UTF8)
                         {
                             AutoFlush = true
                         };

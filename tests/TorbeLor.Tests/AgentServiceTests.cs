@@ -2,6 +2,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Sockets;
 using Xunit;
 
 namespace TorbeLor.Tests
@@ -95,10 +96,12 @@ namespace TorbeLor.Tests
         }
 
         [Fact]
-        public void APacketWithABadLengthIsDroppedWithoutAnAnswer()
+        public void APacketWithABadLengthOrNoDataIsDroppedWithoutAnAnswer()
         {
             using (var agent = new TestAgent())
             {
+                using (var idle = new TcpClient("127.0.0.1", agent.Config.Port) { ReceiveTimeout = 10000 })
+                    Assert.Equal(0, idle.GetStream().Read(new byte[1]));
                 Assert.Null(TestAgent.SendPacket(agent.Config.Port, 0, new byte[0]));
                 Assert.Null(TestAgent.SendPacket(agent.Config.Port, -5, new byte[0]));
                 Assert.Null(TestAgent.SendPacket(agent.Config.Port, 1048577, new byte[0]));
