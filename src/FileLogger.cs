@@ -29,7 +29,7 @@ namespace TorbeLor
         {
             var now = DateTime.Now;
             var dateStr = now.ToString("yyyy-MM-dd");
-            var timestamp = $"[{now:yyyy-MM-dd HH:mm:ss.fff}] [{level}] {message}";
+            var line = $"[{now:yyyy-MM-dd HH:mm:ss.fff}] [{level}] {message}";
 
             lock (_lock)
             {
@@ -56,15 +56,15 @@ namespace TorbeLor
                         _writer.Flush();
                         _writer.Dispose();
 
-                        var archivedName = Path.Combine(_logDir, $"agent-{dateStr}.log");
-                        var archivedNameWithTime = archivedName + "." + now.ToString("HHmmss");
+                        var logFile = Path.Combine(_logDir, $"agent-{dateStr}.log");
+                        var archivedFile = logFile + "." + now.ToString("HHmmss");
                         try
                         {
-                            File.Move(archivedName, archivedNameWithTime);
+                            File.Move(logFile, archivedFile);
                         }
                         catch { }
 
-                        _writer = new StreamWriter(archivedName, append: true, encoding: Encoding.UTF8)
+                        _writer = new StreamWriter(logFile, append: true, encoding: Encoding.UTF8)
                         {
                             AutoFlush = true
                         };
@@ -73,8 +73,8 @@ namespace TorbeLor
                         CleanOldLogs();
                     }
 
-                    _writer.WriteLine(timestamp);
-                    _currentSize += Encoding.UTF8.GetByteCount(timestamp) + 2;
+                    _writer.WriteLine(line);
+                    _currentSize += Encoding.UTF8.GetByteCount(line) + 2;
                 }
                 catch
                 {
